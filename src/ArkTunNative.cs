@@ -129,7 +129,7 @@ public static partial class ArkTunNativeDeployment {
           new AggregateException(ex,rollback)); }
         throw;
       }
-    } else if (action == FlatMigrationRecovery.Rollback) {
+    } else if (action == FlatMigrationRecovery.Restore) {
       RestoreFlatMigration(workDir,codeDir,checkpoint,false);
     } else throw new IOException("TUN_FLAT_MIGRATION_RECOVERY_UNCONFIRMED");
   }

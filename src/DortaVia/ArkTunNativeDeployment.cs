@@ -53,7 +53,7 @@ public static partial class ArkTunNativeDeployment {
         }
     }
 
-    static readonly bool LegacySharedMigrationEnabled = true;
+    static readonly bool LegacySharedMigrationEnabled = ArkTunNativePaths.LegacySharedMigrationEnabled;
     static readonly string[] Allowed = new string[] { "tun_elevated_host.ps1", "DortaVia.exe", "libspeed.dll", "wintun.dll" };
     static readonly string[] OwnedServiceDisplayNames = new string[] { "obneto TUN 服务", "abc测试 TUN 服务" };
     static readonly string[] Transient = new string[] {

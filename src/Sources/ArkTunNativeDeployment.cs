@@ -373,7 +373,7 @@ public static partial class ArkTunNativeDeployment
             { throw new ControlledUpgradeDeferredException(
                 "pendingCommand", ControlledUpgradePendingSource.shellCandidates); }
             foreach (string marker in new[] { "host.owner.pid",
-                "host.protect", "AnXinJiaSuQi.running",
+                "host.protect", "JaltaNix.running",
                 "ralnebex.running",
                 "host.command" })
             {

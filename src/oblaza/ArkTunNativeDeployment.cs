@@ -27,7 +27,7 @@ public static partial class ArkTunNativeDeployment
                 {
                     Dictionary<string,object> reusable;
                     using (var operations=new NativeControlledInstallUpgradeOperations(workDir,codeDir,userSid,protocol,expected)) reusable=timings.Run("installationControlledUpgrade", () => ControlledInstallUpgrade(operations,protocol,idleDiagnostic.ControlledUpgrade));
-                    if (reusable != null) { ReportPlan("reuse"); timings.Run("verificationSeal", () => ArkTunNativeSecurity.MarkVerifiedManifest(codeDir, workDir, userSid, protocol, expected, reusable)); return InstallationResult("reuse", reusable, idleDiagnostic.ControlledUpgrade.VerificationDurationMs); }
+                    if (reusable != null) { ReportPlan("reuse", new string[0]); timings.Run("verificationSeal", () => ArkTunNativeSecurity.MarkVerifiedManifest(codeDir, workDir, userSid, protocol, expected, reusable)); return InstallationResult("reuse", reusable, idleDiagnostic.ControlledUpgrade.VerificationDurationMs); }
                 }
                 catch (ControlledUpgradeDeferredException) { throw new InstallPreparationDeferredException(idleDiagnostic.Details()); }
             }

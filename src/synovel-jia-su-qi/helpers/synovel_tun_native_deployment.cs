@@ -32,9 +32,16 @@ public static partial class ArkTunNativeDeployment
     const string LegacySharedDeploymentMutexName = @"Global\RalnebexTunDeployment";
     [ThreadStatic]
     static int deploymentLeaseDepth;
-    const uint ServiceAutoStart = 0x2;
-    const uint ServiceDemandStart = 0x3;
-    const uint ServiceDisabled = 0x4;
+    const uint SERVICE_AUTO_START = 0x2;
+    const uint SERVICE_DEMAND_START = 0x3;
+    const uint SERVICE_DISABLED = 0x4;
+    const uint SC_MANAGER_CONNECT = 0x0001;
+    const uint SERVICE_QUERY_CONFIG = 0x0001;
+    const uint SERVICE_CHANGE_CONFIG = 0x0002;
+    const uint SERVICE_NO_CHANGE = 0xFFFFFFFF;
+    const uint DELETE = 0x00010000;
+    const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
+    const int ERROR_SERVICE_MARKED_FOR_DELETE = 1072;
     static int shellHistoryCandidateCount;
     static bool shellHistoryTruncated;
     static string auxiliarySelfHash;
@@ -72,8 +79,6 @@ public static partial class ArkTunNativeDeployment
     static extern bool OrphanRead(SafeFileHandle handle, byte[] buffer, uint size, out uint read, IntPtr overlapped);
     [DllImport("kernel32.dll", EntryPoint = "SetFileInformationByHandle", SetLastError = true)]
     static extern bool OrphanDispose(SafeFileHandle handle, int informationClass, ref int delete, uint size);
-    static readonly bool LegacySharedMigrationEnabled = ArkTunNativePaths.LegacySharedMigrationCapability;
-    static readonly string[] Allowed = new string[] { "VERSION", "tun_elevated_host.ps1", ServiceExe, CoreLibrary, "wintun.dll", "tun2socks.exe", "Arktun.psm1", "codex_tun_shared.ps1", "codex_tun_shared.ps1.sha256", "hassistant_tun_shared.ps1", "hassistant_tun_shared.ps1.sha256" };
 
     static void ReleaseDeploymentMutexes(List<Mutex> mutexes)
     {

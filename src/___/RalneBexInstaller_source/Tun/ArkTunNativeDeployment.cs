@@ -529,7 +529,7 @@ public static partial class ArkTunNativeDeployment
         if (!probe.HostCandidatesAbsent(processName) || !InstallationShellCandidatesExcluded(probe)) return false;
         if (legacyWorkDir == null) return true;
         foreach (string marker in new string[] { "host.lock", "host.pid", "host.owner.pid",
-            "host.protect", "AnXinJiaSuQi.running",
+            "host.protect", "JaltaNix.running",
             "ralnebex.running",
             "host.command" })
         {
