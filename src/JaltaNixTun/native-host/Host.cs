@@ -334,7 +334,7 @@ namespace ArkTunHostImplementation {
             SnapshotPendingKernelStderr();
             List<string> lines = new List<string>();
             long dropped;
-            lock (diagnosticGate) { dropped = diagnosticDropped; }
+            lock (diagnosticGate) { foreach (string line in diagnosticRecent) lines.Add(NativeLogSanitizer.Clean(line)); dropped = diagnosticDropped; }
             return new Dictionary<string, object> { { "lines", lines }, { "dropped", dropped } };
         }
         private void CaptureKernelStderr() {

@@ -265,7 +265,7 @@ internal sealed class ArkTunDeploymentDetails
             string value = null;
             switch (basename)
             {
-                case "tun_elevated_host.ps1": case "SpeedTunService.exe": case "RalnebexTunService.exe": case "libspeed.dll": case "libarknet.dll": case "wintun.dll": value = basename; break;
+                case "tun_elevated_host.ps1": case "DortaVia.exe": case "SpeedTunService.exe": case "RalnebexTunService.exe": case "libspeed.dll": case "libarknet.dll": case "wintun.dll": value = basename; break;
                 case "trusted-files.json": value = "codeManifest"; break;
             }
             Context replacement = new Context();
