@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using Xunit;
@@ -13,6 +15,29 @@ public class ExeTests {
         int exited;
         using (Process child = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false })) { child.WaitForExit(); exited = child.Id; }
         Assert.Equal("0", Program.Run("--process-alive", "{\"processId\":" + exited + "}").Output.Trim());
+    }
+
+    [Fact]
+    public void ServiceUnderMonoServiceStartsTheHostAgainWheneverItExits() {
+        string code = Path.Combine(Program.Root, "Program Files", "JaltaNix", "TunService");
+        Directory.CreateDirectory(code);
+        foreach (string name in new[] { "DortaVia.exe", "DortaVia.exe.config", "libdortavia_kernel32.so", "libdortavia_shell32.so" })
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), Path.Combine(code, name), true);
+        ProcessStartInfo start = new ProcessStartInfo("mono-service", "--debug -l:" + Path.Combine(Program.Root, Guid.NewGuid().ToString("N") + ".lock") + " DortaVia.exe") {
+            WorkingDirectory = code, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+        };
+        start.EnvironmentVariables["DORTAVIA_KNOWN_FOLDER_ROOT"] = Program.Root;
+        int hosts = 0;
+        using (Process service = Process.Start(start)) {
+            // Here every host ends at once in its own error line (it needs the SYSTEM account): count the restarts.
+            service.OutputDataReceived += (sender, line) => { if (line.Data != null && line.Data.StartsWith("ARK_TUN_DEPLOYMENT_RESULT|ERROR|1|")) Interlocked.Increment(ref hosts); };
+            service.BeginOutputReadLine();
+            try {
+                for (int waited = 0; Volatile.Read(ref hosts) < 3 && waited < 300; waited++) Thread.Sleep(100);
+                Assert.False(service.HasExited);
+            } finally { service.Kill(); service.WaitForExit(); }
+        }
+        Assert.True(hosts >= 3);
     }
 
     [Fact]
