@@ -58,16 +58,15 @@ namespace ArkTunStartupImplementation {
 
         public int Count { get { return prefixes.Count; } }
 
-        private static bool IsIPv4Prefix(string prefix, out IPAddress address) {
-            address = null; string[] parts = prefix.Split('/'); int length;
+        private static bool IsIPv4Prefix(string prefix) {
+            IPAddress address; string[] parts = prefix.Split('/'); int length;
             if (parts.Length != 2 || !IPAddress.TryParse(parts[0], out address) || !Int32.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out length) ||
                 length > (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? 32 : 128)) throw new IOException("TUN_COEXISTENCE_ROUTE_INVALID");
             return address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork;
         }
 
         public void ValidateBeforeStart() {
-            IPAddress address;
-            foreach (string prefix in prefixes) IsIPv4Prefix(prefix ?? "", out address);
+            foreach (string prefix in prefixes) IsIPv4Prefix(prefix ?? "");
         }
 
         private int FindAdapter() {
@@ -90,11 +89,10 @@ namespace ArkTunStartupImplementation {
             interfaceIndex = FindAdapter();
             using (ManagementClass routes = new ManagementClass(Scope, "MSFT_NetRoute", null)) {
                 foreach (string prefix in prefixes) {
-                    IPAddress address;
                     using (ManagementBaseObject input = routes.GetMethodParameters("Create")) {
                         input["DestinationPrefix"] = prefix;
                         input["InterfaceIndex"] = (uint)interfaceIndex;
-                        input["NextHop"] = IsIPv4Prefix(prefix, out address) ? "0.0.0.0" : "::";
+                        input["NextHop"] = IsIPv4Prefix(prefix) ? "0.0.0.0" : "::";
                         input["PolicyStore"] = "ActiveStore";
                         using (ManagementBaseObject output = routes.InvokeMethod("Create", input, null)) {
                             if (output == null || Convert.ToUInt32(output["ReturnValue"], CultureInfo.InvariantCulture) != 0) throw new IOException("TUN_COEXISTENCE_ROUTE_FAILED");
