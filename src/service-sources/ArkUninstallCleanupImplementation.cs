@@ -18,7 +18,10 @@ namespace ArkUninstallCleanupImplementation {
                 using (IDisposable deploymentLock = ArkTunNativeDeployment.AcquireDeploymentLock(15000, false)) {
                     if (deploymentLock == null) throw new IOException("TUN_DEPLOYMENT_BUSY");
                     if (ArkTunNativeDeployment.ServiceInstalled()) throw new IOException("TUN_CLEANUP_SERVICE_INSTALLED");
-                    new ArkUninstallProductData.Removal(15000, 60000).DeleteTree(ArkTunNativePaths.ProductDir);
+                    ArkUninstallProductData.Removal removal = new ArkUninstallProductData.Removal(15000, 60000);
+                    removal.DeleteTree(ArkTunNativePaths.CodeDir);
+                    removal.DeleteTree(ArkTunNativePaths.CodeDir + "-Staging");
+                    removal.DeleteTree(ArkTunNativePaths.BootstrapDir);
                 }
                 Console.WriteLine("ARK_TUN_DEPLOYMENT_RESULT|OK|0");
                 return 0;
