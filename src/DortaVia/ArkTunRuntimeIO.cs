@@ -1,11 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Text;
-using Microsoft.Win32.SafeHandles;
 
 /// <summary>
 /// Runtime files of the work folder and the state folder: flags, replies, launch and core logs.
@@ -14,9 +11,6 @@ public static class ArkTunRuntimeIO {
     public static readonly bool RequiresLogGrant = true;
     private const string LaunchLog = "host.launch.log";
     private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern SafeFileHandle CreateFile(string path, uint access, uint share, IntPtr security, uint creation, uint flags, IntPtr template);
 
     private static string Inside(string root, string path, bool beneath) {
         string folder = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
@@ -80,15 +74,11 @@ public static class ArkTunRuntimeIO {
     public static void ApplyAcl(string root, string path, byte[] descriptor) {
         string full = Inside(root, path, true);
         bool directory = Directory.Exists(full);
-        List<SafeFileHandle> pins = new List<SafeFileHandle>();
+        ArkTunNativeSecurity.Tree pins = new ArkTunNativeSecurity.Tree();
         try {
             ArkTunDeploymentDetails.Run("ancestorPins", delegate {
-                for (DirectoryInfo parent = new DirectoryInfo(full).Parent; parent != null; parent = parent.Parent) {
-                    SafeFileHandle handle = CreateFile(parent.FullName, 0x80, 3, IntPtr.Zero, 3, 0x02200000, IntPtr.Zero);
-                    if (handle.IsInvalid) { int error = Marshal.GetLastWin32Error(); handle.Dispose(); throw new Win32Exception(error); }
-                    pins.Add(handle);
-                }
-                if (directory) ArkTunNativeSecurity.AssertPlainDirectory(full); else ArkTunNativeSecurity.AssertNoReparse(full);
+                pins.PinAncestors(directory ? full : Path.GetDirectoryName(full));
+                if (!directory) pins.Pin(full, false);
             });
             FileSystemSecurity security = ArkTunDeploymentDetails.Run("aclDescriptorRead", delegate {
                 FileSystemSecurity value = directory ? (FileSystemSecurity)new DirectorySecurity() : new FileSecurity();
@@ -100,7 +90,7 @@ public static class ArkTunRuntimeIO {
                 else File.SetAccessControl(full, (FileSecurity)security);
             });
         } finally {
-            ArkTunDeploymentDetails.Run("handlesCleanup", delegate { for (int index = pins.Count - 1; index >= 0; index--) pins[index].Dispose(); });
+            ArkTunDeploymentDetails.Run("handlesCleanup", pins.Dispose);
         }
     }
 

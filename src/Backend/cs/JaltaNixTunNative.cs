@@ -74,7 +74,7 @@ public static class ArkTunNativeSecurity {
       if (policy != IntPtr.Zero) LsaClose(policy);
     }
   }
-  private sealed class Verification {
+  internal sealed class Verification {
     public bool DeploymentTrusted;
     public int? ActualProtocol;
     public object AclDiagnostic;
@@ -136,7 +136,7 @@ public static class ArkTunNativeSecurity {
     try { info = ArkTunDeploymentDetails.Run("identityValidate", delegate { return ValidateHandle(handle, path); }); return handle; }
     catch { handle.Dispose(); throw; }
   }
-  private sealed class Tree : IDisposable {
+  internal sealed class Tree : IDisposable {
     public readonly List<FileSystemInfo> Entries = new List<FileSystemInfo>();
     public readonly List<string> CreatedParents = new List<string>();
     private readonly List<SafeFileHandle> handles = new List<SafeFileHandle>();

@@ -66,7 +66,7 @@ namespace ArkTunStartupImplementation {
         }
 
         public void ValidateBeforeStart() {
-            foreach (string prefix in prefixes) IsIPv4Prefix(prefix ?? "");
+            foreach (string prefix in prefixes) IsIPv4Prefix(prefix);
         }
 
         private int FindAdapter() {
