@@ -79,6 +79,10 @@ public static class ArkTunNativeEntryPoint
 		{
 			return false;
 		}
+		catch (Win32Exception)
+		{
+			return true;
+		}
 	}
 	private static int WriteConflictProbeResult(Dictionary<string, object> result)
 	{

@@ -262,6 +262,7 @@ namespace ArkUninstallProductData {
                 bool emptyDirectory = true;
                 int? lastError = null;
                 long retryStarted = -1;
+                int counted = entries;
                 while (true) {
                     CheckBudget("delete", path, lastError, retryStarted);
                     uint attributes = ReadAttributes(handle, path);
@@ -270,6 +271,7 @@ namespace ArkUninstallProductData {
                     if (!linked && expectedDirectory.HasValue && expectedDirectory.Value != directory)
                         throw WithDiagnostic(new IOException("UNINSTALL_UNSAFE_OBJECT"), "validate", path);
                     if (emptyDirectory && directory && !linked) {
+                        entries = counted;
                         foreach (string child in ReadNames(handle, path, lastError))
                             if (Remove(handle, child, path + "\\" + child, depth + 1, null)) retryStarted = -1;
                     }

@@ -336,7 +336,7 @@ public static class ArkTunNativeSecurity {
           byte[] bytes = new UTF8Encoding(false).GetBytes(value); stream.Write(bytes, 0, bytes.Length); stream.Flush(true);
         }
         SetOneAcl(staging, new System.IO.FileInfo(temporary), null, true);
-        if (!MoveFileEx(temporary, checkpoint, 0x8)) throw new Win32Exception(Marshal.GetLastWin32Error());
+        if (!MoveFileEx(temporary, checkpoint, 0x1 | 0x8)) throw new Win32Exception(Marshal.GetLastWin32Error());
       } finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
   }
@@ -548,7 +548,7 @@ public static class ArkTunNativeSecurity {
       while (!Exists(existing, out directory)) { missing.Push(existing); existing = Path.GetDirectoryName(existing); if (string.IsNullOrEmpty(existing)) throw Untrusted("TUN_UNTRUSTED_DIRECTORY"); }
       if (!directory) throw Untrusted("TUN_UNTRUSTED_DIRECTORY");
       result.PinAncestors(existing);
-      while (missing.Count != 0) { string created = missing.Pop(); Directory.CreateDirectory(created); result.Pin(created, true); if (missing.Count == 1) result.CreatedParents.Add(created); }
+      while (missing.Count != 0) { string created = missing.Pop(); Directory.CreateDirectory(created); result.Pin(created, true); if (missing.Count != 0) result.CreatedParents.Add(created); }
       return result;
     } catch { result.Dispose(); throw; }
   }
