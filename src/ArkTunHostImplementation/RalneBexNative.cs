@@ -34,8 +34,8 @@ namespace ArkTunHostImplementation
 
         public static string StatusDetail(string value)
         {
-            string value2 = System.Text.RegularExpressions.Regex.Replace(Clean(value), @"[\x00-\x1f\x7f|]", " ");
-            return value2.Length <= 2048 ? value2 : value2.Substring(0, 2048) + "...[truncated]";
+            string detail = System.Text.RegularExpressions.Regex.Replace(Clean(value), @"[\x00-\x1f\x7f|]", " ");
+            return detail.Length <= 2048 ? detail : detail.Substring(0, 2048) + "...[truncated]";
         }
     }
 
