@@ -585,12 +585,12 @@ namespace ArkTunHostImplementation {
             }
         }
         private void AnswerInstallationIdle(NamedPipeServerStream pipe) {
-            byte[] request = new byte[65]; int pending = 0; Stopwatch ioTimer = Stopwatch.StartNew();
-            while (pending < request.Length) {
-                IAsyncResult operation = pipe.BeginRead(request, pending, request.Length - pending, null, null);
+            byte[] request = new byte[65]; int received = 0; Stopwatch ioTimer = Stopwatch.StartNew();
+            while (received < request.Length) {
+                IAsyncResult operation = pipe.BeginRead(request, received, request.Length - received, null, null);
                 using (operation.AsyncWaitHandle) {
                     if (!WaitInstallationIo(pipe, operation, InstallationIoTimeoutMs - (int)ioTimer.ElapsedMilliseconds)) { try { pipe.EndRead(operation); } catch { } return; }
-                    int count = pipe.EndRead(operation); if (count == 0) return; pending += count;
+                    int count = pipe.EndRead(operation); if (count == 0) return; received += count;
                 }
             }
             if (request[64] != 10) return;
