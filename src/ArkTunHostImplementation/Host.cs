@@ -278,7 +278,7 @@ namespace ArkTunHostImplementation {
             RefreshDiagnosticSetting();
             RecordConflictRollback(completedConflictRollback, false);
             diagnosticWriter = new Thread(delegate() {
-                StringBuilder file = new StringBuilder(); bool loadedFile = false; bool changed = false; long written = 0;
+                StringBuilder file = new StringBuilder(); bool loadedFile = false; bool changed = false; long reportedDropped = 0;
                 while (true) {
                     Thread.Sleep(200); RefreshDiagnosticSetting();
                     if (!diagnosticsEnabled) {
@@ -296,7 +296,7 @@ namespace ArkTunHostImplementation {
                         dropped = diagnosticDropped;
                     }
                     foreach (string entry in dequeued) { file.AppendLine(NativeLogSanitizer.Clean(entry)); changed = true; }
-                    if (dropped != written) { file.AppendLine(DateTime.UtcNow.ToString("o") + " diagnostic queue full: dropped " + (dropped - written)); written = dropped; changed = true; }
+                    if (dropped != reportedDropped) { file.AppendLine(DateTime.UtcNow.ToString("o") + " diagnostic queue full: dropped " + (dropped - reportedDropped)); reportedDropped = dropped; changed = true; }
                     if (file.Length > 65536) {
                         string text = file.ToString(file.Length - 65536, 65536);
                         int first = text.IndexOf('\n');
