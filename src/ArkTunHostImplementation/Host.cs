@@ -408,7 +408,7 @@ namespace ArkTunHostImplementation {
         private static bool IsRequestId(string value) { return Regex.IsMatch(value, @"^[0-9-]{1,64}$"); }
         private void CoreStateListenLoop() {
             while (!coreStateListenerStopping) {
-                string file = ""; string id = ""; string verb = ""; Stopwatch watch = null;
+                string id = ""; string verb = ""; Stopwatch watch = null;
                 try {
                     string value;
                     if (Exists(CoreStateCommandFile) && TryReadCommand(CoreStateCommandFile, 128, out value)) {
