@@ -526,8 +526,8 @@ namespace ArkTunHostImplementation {
             if (pendingConflictDisable == null || token != pendingConflictDisable.Token) { WriteStatus("ERROR|CONFLICT_TUN|stateChanged||"); return; }
             if (!commit) { WriteStatus(RollbackPendingConflictDisable(true)); return; }
             if (pendingConflictDisable.Age.ElapsedMilliseconds >= ConflictDisableLeaseMs) {
-                string rolledBack = RollbackPendingConflictDisable();
-                WriteStatus(rolledBack == "OK" ? "ERROR|CONFLICT_TUN|timeout||" : rolledBack); return;
+                string rollbackStatus = RollbackPendingConflictDisable();
+                WriteStatus(rollbackStatus == "OK" ? "ERROR|CONFLICT_TUN|timeout||" : rollbackStatus); return;
             }
             if (pendingConflictDisable.StartAttempted && (!coreStarted || installationCoreUncertain || coreStateUncertain)) {
                 WriteStatus("ERROR|CONFLICT_TUN|stateChanged||"); return;
@@ -798,7 +798,7 @@ namespace ArkTunHostImplementation {
             if (command.StartsWith("START_WITH_CONFLICT|", StringComparison.Ordinal)) {
                 string[] values = command.Split(new[] { '|' }, 3); Guid token; PendingConflictDisable pending = pendingConflictDisable;
                 if (values.Length != 3 || !Guid.TryParseExact(values[1], "N", out token) || pending == null || token != pending.Token || coreStarted || installationCoreUncertain || coreStateUncertain || CoexistenceCleanupPending) { WriteStatus("ERROR|CONFLICT_TUN|stateChanged||"); return; }
-                if (pending.Age.ElapsedMilliseconds >= ConflictDisableLeaseMs) { string rolledBack = RollbackPendingConflictDisable(); WriteStatus(rolledBack == "OK" ? "ERROR|CONFLICT_TUN|timeout||" : rolledBack); return; }
+                if (pending.Age.ElapsedMilliseconds >= ConflictDisableLeaseMs) { string rollbackStatus = RollbackPendingConflictDisable(); WriteStatus(rollbackStatus == "OK" ? "ERROR|CONFLICT_TUN|timeout||" : rollbackStatus); return; }
                 pending.StartAttempted = true; Start("START|" + values[2]); return;
             }
             if (pendingConflictDisable != null && (RequiresDeploymentLock(command) || command == "WARM_DLL")) { WriteStatus("ERROR|CONFLICT_TUN|commandBusy||"); return; }
