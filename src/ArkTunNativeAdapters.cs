@@ -72,8 +72,8 @@ public static class ArkTunNativeAdapters {
             if (!MatchesIdentity(adapter)) return "identity-mismatch";
             if (Number(adapter, "InterfaceAdminStatus") != 1) return "admin-not-up";
             if (Number(adapter, "InterfaceOperationalStatus") != 1) return "oper-not-up";
-            bool hasHostAddress;
-            HashSet<string> current = CaptureRoutes(adapter, out hasHostAddress);
+            bool ownAddress;
+            HashSet<string> current = CaptureRoutes(adapter, out ownAddress);
             if (state != null) {
                 int matched = 0;
                 foreach (string route in routes) { if (current.Contains(route)) matched++; }
