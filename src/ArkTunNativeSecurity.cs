@@ -178,17 +178,17 @@ public static class ArkTunNativeSecurity {
       context.Target = path; tree.PinAncestors(path, context);
       DirectoryInfo root = new DirectoryInfo(path); tree.Entries.Add(root);
       if (!code) return tree;
-      bool state = false;
+      bool stateFound = false;
       foreach (FileSystemInfo entry in root.GetFileSystemInfos()) {
         context.Target = entry.FullName; bool isDirectory = (entry.Attributes & FileAttributes.Directory) != 0;
         tree.Pin(entry.FullName, isDirectory);
         if (isDirectory) {
           if (entry.Name != "state") throw Untrusted("TUN_UNTRUSTED_CODE_TREE");
-          state = true;
+          stateFound = true;
         } else if (!Allowed(entry.Name, path) && entry.Name != "trusted-files.json") throw Untrusted("TUN_UNTRUSTED_CODE_TREE");
         tree.Entries.Add(entry);
       }
-      if (!state) throw new DirectoryNotFoundException("TUN_DEPLOYMENT_MISSING");
+      if (!stateFound) throw new DirectoryNotFoundException("TUN_DEPLOYMENT_MISSING");
       return tree;
     } catch { tree.Dispose(); throw; }
   }
@@ -259,10 +259,10 @@ public static class ArkTunNativeSecurity {
   }
   internal static void AssertAcl(string path, bool ancestor, string writerSid) {
     AccessControlSections accessSections = AccessControlSections.Access | AccessControlSections.Owner; ObjectSecurity security = Directory.Exists(path) ? (ObjectSecurity)Directory.GetAccessControl(path, accessSections) : File.GetAccessControl(path, accessSections);
-    RawSecurityDescriptor acl = new RawSecurityDescriptor(security.GetSecurityDescriptorBinaryForm(), 0); string owner = acl.Owner == null ? null : acl.Owner.Value;
-    if (!Trusted(owner, writerSid)) throw AclFailure("TUN_UNTRUSTED_OWNER", path, owner, ancestor, null); if (acl.DiscretionaryAcl == null) throw AclFailure("TUN_UNTRUSTED_PERMISSIONS", path, owner, ancestor, null);
+    RawSecurityDescriptor descriptor = new RawSecurityDescriptor(security.GetSecurityDescriptorBinaryForm(), 0); string owner = descriptor.Owner == null ? null : descriptor.Owner.Value;
+    if (!Trusted(owner, writerSid)) throw AclFailure("TUN_UNTRUSTED_OWNER", path, owner, ancestor, null); if (descriptor.DiscretionaryAcl == null) throw AclFailure("TUN_UNTRUSTED_PERMISSIONS", path, owner, ancestor, null);
     uint dangerous = ancestor ? (IsVolumeRoot(path) ? 0x100C0040u : 0x100D0040u) : 0x500D0156u;
-    AceEnumerator rules = acl.DiscretionaryAcl.GetEnumerator();
+    AceEnumerator rules = descriptor.DiscretionaryAcl.GetEnumerator();
     for (; rules.MoveNext(); ) { GenericAce generic = rules.Current; if ((generic.AceFlags & AceFlags.InheritOnly) != 0) continue; switch (generic.AceType) { case AceType.AccessDenied: case AceType.AccessDeniedCallback: continue; default: CommonAce ace = generic as CommonAce; if ((generic.AceType != AceType.AccessAllowed && generic.AceType != AceType.AccessAllowedCallback) || ace == null) throw AclFailure("TUN_UNTRUSTED_PERMISSIONS", path, owner, ancestor, null); string sid = ace.SecurityIdentifier.Value; if (!Trusted(sid == "S-1-3-4" ? owner : sid, writerSid) && (ace.AccessMask & (int)dangerous) != 0) throw AclFailure("TUN_UNTRUSTED_PERMISSIONS", path, owner, ancestor, ace); break; } }
   }
   private static void AssertServiceConfiguration(string codeDir, uint type, string configured, string account) {
@@ -271,7 +271,7 @@ public static class ArkTunNativeSecurity {
   public static void AssertService(string codeDir) {
     IntPtr manager = OpenSCManager(null, null, 1u); if (manager == IntPtr.Zero) throw new Win32Exception(Marshal.GetLastWin32Error()); try {
       IntPtr service = OpenService(manager, RegisteredServiceName(codeDir), 1u); if (service == IntPtr.Zero) { int error = Marshal.GetLastWin32Error(); if (error == 1060) throw Untrusted("TUN_UNTRUSTED_SERVICE"); throw new Win32Exception(error); } try {
-        uint needed; if (!QueryServiceConfig(service, IntPtr.Zero, 0, out needed)) { int prepared = Marshal.GetLastWin32Error(); if (prepared != 122) throw new Win32Exception(prepared); }
+        uint needed; if (!QueryServiceConfig(service, IntPtr.Zero, 0, out needed)) { int error = Marshal.GetLastWin32Error(); if (error != 122) throw new Win32Exception(error); }
         if (needed == 0 || needed > 65536) throw Untrusted("TUN_UNTRUSTED_SERVICE"); IntPtr buffer = Marshal.AllocHGlobal((int)needed); try { if (!QueryServiceConfig(service, buffer, needed, out needed)) throw new Win32Exception(Marshal.GetLastWin32Error()); ScmConfig config = (ScmConfig)Marshal.PtrToStructure(buffer, typeof(ScmConfig)); AssertServiceConfiguration(codeDir, config.Type, Marshal.PtrToStringUni(config.Binary), Marshal.PtrToStringUni(config.Account)); } finally { Marshal.FreeHGlobal(buffer); }
       } finally { CloseServiceHandle(service); }
     } finally { CloseServiceHandle(manager); }
