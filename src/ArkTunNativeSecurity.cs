@@ -575,7 +575,7 @@ public static class ArkTunNativeSecurity {
   public static void SetCodeAcl(string path) { SetDirectoryAcl(path, null, true, true); }
   public static void SetCodeRootAcl(string path) {
     path = FullPath(path);
-    using (Tree created = EnsureDirectory(path)) { foreach (string parent in created.CreatedParents) SetOneAcl(parent, new DirectoryInfo(parent), null, true); DirectoryInfo root = new DirectoryInfo(path); SetOneAcl(path, root, null, true); }
+    using (Tree created = EnsureDirectory(path)) { foreach (string parent in created.CreatedParents) SetOneAcl(parent, new DirectoryInfo(parent), null, true); SetOneAcl(path, new DirectoryInfo(path), null, true); }
   }
   public static void SetCodeFileAcl(string codeDir, string path) {
     codeDir = FullPath(codeDir); path = FullPath(path); if (!Same(Path.GetDirectoryName(path), codeDir) || (!Allowed(Path.GetFileName(path), codeDir) && Path.GetFileName(path) != "trusted-files.json")) throw Untrusted("TUN_UNTRUSTED_RUNTIME_PATH"); SetOneAcl(codeDir, new System.IO.FileInfo(path), null, true);
