@@ -34,7 +34,7 @@ public static class ArkTunNativeEntryPoint
 		public ArkTunNativeDeployment.OwnedReadOnlyAuxiliary[] ownedReadOnlyAuxiliaries { get; set; }
 	}
 	private static Request ReadRequest(bool requireFrame, ArkTunNativeProgress progress) { return ArkTunNativeInput.ReadRequest<Request>(requireFrame, Json, progress); }
-	private static void Administrator()
+	private static void RequireAdministrator()
 	{
 		using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
 		{
@@ -140,23 +140,23 @@ public static class ArkTunNativeEntryPoint
 								() => ArkTunNativeDeployment.InspectInstallationShells())));
 							break;
 						case "--register-uninstall":
-							Administrator();
+							RequireAdministrator();
 							ArkUninstallMaintenance.Register(request.appDir, request.exeName, CallerSid(request), request.displayVersion, request.installDate);
 							break;
 						case "--unregister-uninstall":
-							Administrator();
+							RequireAdministrator();
 							ArkUninstallMaintenance.Unregister(request.appDir, CallerSid(request));
 							break;
 						case "--uninstall-stop-service":
-							Administrator();
+							RequireAdministrator();
 							ArkUninstallMaintenance.StopService();
 							break;
 						case "--uninstall-remove-service":
-							Administrator();
+							RequireAdministrator();
 							ArkUninstallMaintenance.RemoveService(CallerSid(request));
 							break;
 						case "--uninstall-stop-processes":
-							Administrator();
+							RequireAdministrator();
 							ArkUninstallMaintenance.StopProcesses(request.appDir, request.exeName, request.selfPid, request.webViewDirs ?? new string[0]);
 							break;
 						case "--probe-conflicts":
@@ -228,7 +228,7 @@ public static class ArkTunNativeEntryPoint
 							}
 							if (request.recordVerified)
 							{
-								Administrator();
+								RequireAdministrator();
 							}
 							string deploymentOwnerSid = CallerSid(request);
 							Dictionary<string, string> verificationHashes = request.expected ?? new Dictionary<string, string>();
@@ -315,7 +315,7 @@ public static class ArkTunNativeEntryPoint
 							}
 						case "--prepare-install":
 						case "--install":
-							Administrator();
+							RequireAdministrator();
 							if (request.protocol != 50)
 							{
 								throw new IOException("TUN_NATIVE_PROTOCOL_MISMATCH");
@@ -373,18 +373,18 @@ public static class ArkTunNativeEntryPoint
 							}
 							break;
 						case "--prepare-state":
-							Administrator();
+							RequireAdministrator();
 							ArkTunNativeDeployment.PrepareStateFile(
 								request.path,
 								ArkTunNativePaths.CodeDir,
 								CallerSid(request));
 							break;
 						case "--start-service":
-							Administrator();
+							RequireAdministrator();
 							ArkTunNativeDeployment.StartService();
 							break;
 						case "--start-idle-service":
-							Administrator();
+							RequireAdministrator();
 							if (!ArkTunNativeDeployment.TryStartIdleService())
 							{
 								Console.WriteLine("ARK_TUN_DEPLOYMENT_RESULT|DEFERRED|170");
@@ -392,7 +392,7 @@ public static class ArkTunNativeEntryPoint
 							}
 							break;
 						case "--uninstall":
-							Administrator();
+							RequireAdministrator();
 							ArkTunNativeDeployment.Uninstall(ArkTunNativePaths.WorkDir, ArkTunNativePaths.CodeDir, null, null, null);
 							break;
 						case "--running-adapter":
