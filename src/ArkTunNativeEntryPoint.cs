@@ -124,7 +124,7 @@ public static class ArkTunNativeEntryPoint
 					return ArkTunNativeHost.Run(
 						ArkTunNativePaths.WorkDir,
 						ArkTunNativePaths.CodeDir,
-						50,
+						ArkTunNativePaths.Protocol,
 						ensureFirewall);
 				}
 				bool legacyVerification = operation == "--verify-legacy";
@@ -216,13 +216,13 @@ public static class ArkTunNativeEntryPoint
 									|| verificationCodeDir == null
 									|| request.recordVerified
 									|| request.verificationMode == "readiness"
-									|| request.protocol != 50
+									|| request.protocol != ArkTunNativePaths.Protocol
 									|| legacyServiceSelected && request.expected != null && request.expected.Count != 0))
 							{
 								throw new IOException("TUN_VERIFICATION_INPUT_INVALID");
 							}
 							if (request.recordVerified
-								&& (request.protocol != 50 || request.verificationMode == "readiness" && !request.autoFullVerification))
+								&& (request.protocol != ArkTunNativePaths.Protocol || request.verificationMode == "readiness" && !request.autoFullVerification))
 							{
 								throw new IOException("TUN_VERIFICATION_INPUT_INVALID");
 							}
@@ -316,7 +316,7 @@ public static class ArkTunNativeEntryPoint
 						case "--prepare-install":
 						case "--install":
 							RequireAdministrator();
-							if (request.protocol != 50)
+							if (request.protocol != ArkTunNativePaths.Protocol)
 							{
 								throw new IOException("TUN_NATIVE_PROTOCOL_MISMATCH");
 							}
