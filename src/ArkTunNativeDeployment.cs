@@ -382,14 +382,14 @@ public static partial class ArkTunNativeDeployment
     }
     static bool ServiceInstalled(string serviceName)
     {
-        var manager = OpenSCManager(null, null, 1);
+        var manager = OpenSCManager(null, null, SC_MANAGER_CONNECT);
         if (manager == IntPtr.Zero) throw NativeError();
         try {
-            var service = OpenService(manager, serviceName, 1);
+            var service = OpenService(manager, serviceName, SERVICE_QUERY_CONFIG);
             if (service == IntPtr.Zero) {
                 var error = Marshal.GetLastWin32Error();
                 if (error == 1060) return false;
-                if (error == 1072) return true;
+                if (error == ERROR_SERVICE_MARKED_FOR_DELETE) return true;
                 throw new Win32Exception(error);
             }
             CloseServiceHandle(service);
@@ -442,10 +442,10 @@ public static partial class ArkTunNativeDeployment
     }
     static uint ReadTrustedServiceRegistration(string codeDir, string serviceName, string serviceExe, out string displayName)
     {
-        var manager = OpenSCManager(null, null, 1);
+        var manager = OpenSCManager(null, null, SC_MANAGER_CONNECT);
         if (manager == IntPtr.Zero) throw NativeError();
         try {
-            var service = OpenService(manager, serviceName, 1);
+            var service = OpenService(manager, serviceName, SERVICE_QUERY_CONFIG);
             if (service == IntPtr.Zero) throw NativeError();
             try {
                 return ReadTrustedServiceConfiguration(service, codeDir, serviceExe, out displayName);
