@@ -82,10 +82,10 @@ public static partial class ArkTunNativeDeployment {
     }
 
     private static void RemoveService(string serviceName) {
-        IntPtr manager = OpenSCManager(null, null, 0x0001);
+        IntPtr manager = OpenSCManager(null, null, SC_MANAGER_CONNECT);
         if (manager == IntPtr.Zero) throw NativeError();
         try {
-            IntPtr handle = OpenService(manager, serviceName, 0x00010000);
+            IntPtr handle = OpenService(manager, serviceName, DELETE);
             if (handle == IntPtr.Zero) {
                 int error = Marshal.GetLastWin32Error();
                 if (error == 1060) {
@@ -96,7 +96,7 @@ public static partial class ArkTunNativeDeployment {
             try {
                 if (!DeleteService(handle)) {
                     int error = Marshal.GetLastWin32Error();
-                    if (error != 1072) {
+                    if (error != ERROR_SERVICE_MARKED_FOR_DELETE) {
                         throw new Win32Exception(error);
                     }
                 }
@@ -120,10 +120,10 @@ public static partial class ArkTunNativeDeployment {
         IntPtr manager=OpenSCManager(null,null,0x0002);
         if(manager==IntPtr.Zero) throw NativeError();
         try {
-            uint serviceStart = (uint) (ArkTunNativeSecurity.ReadLegacyMigration(codeDir) == null ? 2 : 3);
+            uint serviceStart = ArkTunNativeSecurity.ReadLegacyMigration(codeDir) == null ? SERVICE_AUTO_START : SERVICE_DEMAND_START;
             const uint serviceWin32OwnProcess = 0x00000010;
             const uint serviceError = 1;
-            IntPtr handle=CreateService(manager,ServiceName,"安心加速器 TUN 服务",0x0001,
+            IntPtr handle=CreateService(manager,ServiceName,"安心加速器 TUN 服务",SERVICE_QUERY_CONFIG,
                 serviceWin32OwnProcess,serviceStart,serviceError,"\"" + Path.Combine(codeDir, ServiceExe) + "\"",
                 null,IntPtr.Zero,null,"LocalSystem",null);
             if(handle==IntPtr.Zero) throw NativeError();
