@@ -18,11 +18,11 @@ public static partial class ArkTunNativeDeployment {
             try { timings.Run("installationControlledUpgrade",delegate{
                 if(legacyCodeDir==null) throw new ControlledUpgradeDeferredException("untrustedDeployment");
                 startType=ReadTrustedServiceRegistration(legacyCodeDir,legacyServiceName,legacyServiceExe,out displayName);
-                if(startType<2||startType>4||string.IsNullOrWhiteSpace(displayName)) throw new ControlledUpgradeDeferredException("untrustedDeployment");
+                if(startType<SERVICE_AUTO_START||startType>SERVICE_DISABLED||string.IsNullOrWhiteSpace(displayName)) throw new ControlledUpgradeDeferredException("untrustedDeployment");
                 if(!IsOwnedLegacyServiceDisplayName(displayName)&&!string.Equals(displayName,legacyServiceName,StringComparison.OrdinalIgnoreCase)) throw new ControlledUpgradeDeferredException("untrustedDeployment");
                 hadCurrentRegistration=ServiceInstalled(ServiceName);
                 var probe=new NativeInstallationIdleProbe("installationControlledUpgrade",false);
-                if((hadCurrentRegistration&&startType!=4)||!ServiceIsStoppedOrAbsent(ServiceName)||!probe.HostCandidatesAbsent(ServiceName)) throw new ControlledUpgradeDeferredException("serviceChanged");
+                if((hadCurrentRegistration&&startType!=SERVICE_DISABLED)||!ServiceIsStoppedOrAbsent(ServiceName)||!probe.HostCandidatesAbsent(ServiceName)) throw new ControlledUpgradeDeferredException("serviceChanged");
                 wasRunning=!ServiceIsStoppedOrAbsent(legacyServiceName);
                 var expected=new Dictionary<string,string>(); string oldUserSid=upgradeDiagnostic.Run("trustedDeployment","untrustedDeployment",delegate{return ArkTunNativeSecurity.ReadTrustedManifestUserSid(legacyCodeDir,null);});
                 upgradeDiagnostic.Run("hostIdleProof","proofUnavailable",delegate{AssertLegacyRecoveryComplete(legacyCodeDir);});
@@ -48,15 +48,15 @@ public static partial class ArkTunNativeDeployment {
         void DisableLegacy() {
             new LegacyMigrationCheckpoint(startType,displayName,wasRunning,hadCurrentRegistration,legacyServiceName,legacyCodeDir).Write(codeDir);
             checkpointWritten=true; rollbackArmed=!hadCurrentRegistration;
-            if(startType==4&&displayName==legacyServiceName) return;
-            legacyChanged=true; ConfigureService(legacyServiceName,4,legacyServiceName,null,0,null);
+            if(startType==SERVICE_DISABLED&&displayName==legacyServiceName) return;
+            legacyChanged=true; ConfigureService(legacyServiceName,SERVICE_DISABLED,legacyServiceName,null,0,null);
         }
         public void Restore() {
             if(!checkpointWritten) return;
             if(rollbackArmed&&ServiceInstalled(ServiceName)) { AssertServiceRegistration(codeDir); StopService(ServiceName); RemoveService(ServiceName); }
             if(rollbackArmed&&preparationComplete) RestoreLegacySharedRuntime(legacyCodeDir,workDir,userSid);
             if(legacyChanged) { AssertServiceRegistration(legacyCodeDir,legacyServiceName,legacyServiceExe); ConfigureService(legacyServiceName,startType,displayName,null,0,null); }
-            if(rollbackArmed&&wasRunning&&startType!=4&&ServiceIsStoppedOrAbsent(legacyServiceName)) StartRegisteredService(legacyServiceName);
+            if(rollbackArmed&&wasRunning&&startType!=SERVICE_DISABLED&&ServiceIsStoppedOrAbsent(legacyServiceName)) StartRegisteredService(legacyServiceName);
             ArkTunNativeSecurity.ClearLegacyMigration(codeDir);
         }
         public void Retire() { CompleteLegacyMigration(codeDir,!hadCurrentRegistration,legacyServiceName,legacyServiceExe,legacyCodeDir); }
@@ -70,7 +70,7 @@ public static partial class ArkTunNativeDeployment {
         internal readonly bool WasRunning;
         internal readonly bool StartNew;
         internal FlatMigrationCheckpoint(uint startType,int targetProtocol,string originalUserSid,string targetUserSid,bool wasRunning,bool startNew) {
-            if(startType<2||startType>4||(startType==4&&wasRunning)||targetProtocol<46||targetProtocol>50) throw new IOException("TUN_FLAT_MIGRATION_INVALID");
+            if(startType<SERVICE_AUTO_START||startType>SERVICE_DISABLED||(startType==SERVICE_DISABLED&&wasRunning)||targetProtocol<46||targetProtocol>50) throw new IOException("TUN_FLAT_MIGRATION_INVALID");
             ValidateSid(originalUserSid); ValidateSid(targetUserSid);
             StartType=startType; TargetProtocol=targetProtocol; OriginalUserSid=originalUserSid; TargetUserSid=targetUserSid; WasRunning=wasRunning; StartNew=startNew;
         }
@@ -118,7 +118,7 @@ public static partial class ArkTunNativeDeployment {
                 Action persist=delegate{
                     var value=new FlatMigrationCheckpoint(startType,protocol,oldSid,userSid,wasRunning,startNew);
                     value.Write(codeDir); checkpoint=value;
-                    if(startType!=4) ConfigureService(ServiceName,4,null,flat,startType,null);
+                    if(startType!=SERVICE_DISABLED) ConfigureService(ServiceName,SERVICE_DISABLED,null,flat,startType,null);
                 };
                 if(wasRunning) {
                     using(var operations=new NativeControlledInstallUpgradeOperations(workDir,flat,oldSid,protocol,expected,null,null,persist,false,false))
@@ -132,10 +132,10 @@ public static partial class ArkTunNativeDeployment {
         internal void Register(string destination) {
             if(checkpoint==null||!string.Equals(destination,codeDir,StringComparison.OrdinalIgnoreCase)) throw new IOException("TUN_FLAT_MIGRATION_INVALID");
             AssertMigrationWorkspaceIdle(workDir,false);
-            ConfigureService(ServiceName,4,null,ArkTunNativePaths.FlatCodeDir,4,codeDir);
+            ConfigureService(ServiceName,SERVICE_DISABLED,null,ArkTunNativePaths.FlatCodeDir,SERVICE_DISABLED,codeDir);
         }
         internal void AssertStopped() {
-            if(checkpoint==null||AssertServiceRegistration(ArkTunNativePaths.FlatCodeDir,ServiceName,ServiceExe)!=4||!ServiceIsStoppedOrAbsent(ServiceName)) throw new IOException("TUN_FLAT_MIGRATION_RECOVERY_UNCONFIRMED");
+            if(checkpoint==null||AssertServiceRegistration(ArkTunNativePaths.FlatCodeDir,ServiceName,ServiceExe)!=SERVICE_DISABLED||!ServiceIsStoppedOrAbsent(ServiceName)) throw new IOException("TUN_FLAT_MIGRATION_RECOVERY_UNCONFIRMED");
         }
         public void Commit() { CompleteFlatMigration(codeDir,checkpoint,delegate{attemptedStartNew=true;}); }
         public void Restore() { if(checkpoint!=null) RestoreFlatMigration(workDir,codeDir,checkpoint,attemptedStartNew); }

@@ -289,7 +289,7 @@ public static partial class ArkTunNativeDeployment
                 // SCM registration must stay in the owned family. Missing,
                 // unknown, foreign, display-name, or start-type incompatibility
                 // defers before the shared service is stopped.
-                if (actualStartType < 2 || actualStartType >= 4
+                if (actualStartType < SERVICE_AUTO_START || actualStartType >= SERVICE_DISABLED
                     || !ArkTunNativeDeployment.IsOwnedLegacyServiceDisplayName(actualDisplayName))
                 { throw new ControlledUpgradeDeferredException("serviceChanged"); }
             }
@@ -432,9 +432,9 @@ public static partial class ArkTunNativeDeployment
         {
             string effectiveLegacyService = string.IsNullOrEmpty(legacyServiceName)
                 ? ArkTunNativeDeployment.LegacyServiceName : legacyServiceName;
-            if (startType < 2 || startType > 4 || string.IsNullOrWhiteSpace(displayName)
+            if (startType < SERVICE_AUTO_START || startType > SERVICE_DISABLED || string.IsNullOrWhiteSpace(displayName)
                 || displayName.Length > 256 || displayName.IndexOf('\0') >= 0
-                || (startType == 4 && wasRunning)
+                || (startType == SERVICE_DISABLED && wasRunning)
                 || (effectiveLegacyService != ArkTunNativeDeployment.LegacyServiceName
                     && effectiveLegacyService != ArkTunNativeDeployment.LegacySharedServiceName))
             { throw new IOException("TUN_LEGACY_MIGRATION_INVALID"); }
