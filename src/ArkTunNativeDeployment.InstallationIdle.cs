@@ -73,8 +73,8 @@ public static partial class ArkTunNativeDeployment {
     sealed class DeploymentLease : IDisposable {
         readonly List<Mutex> mutexes;
         bool disposed;
-        internal DeploymentLease(List<Mutex> value) {
-            mutexes = value;
+        internal DeploymentLease(List<Mutex> mutexes) {
+            this.mutexes = mutexes;
             deploymentLeaseDepth++;
         }
         public void Dispose() {
@@ -116,9 +116,9 @@ public static partial class ArkTunNativeDeployment {
                 statuses[name] = "notExecuted";
             }
         }
-        internal void Block(InstallationIdleReason value, string failedStage, string markerName) {
+        internal void Block(InstallationIdleReason blockedReason, string failedStage, string markerName) {
             observed = true;
-            reason = value;
+            reason = blockedReason;
             stage = failedStage;
             marker = markerName;
         }
