@@ -256,12 +256,12 @@ public static partial class ArkTunNativeDeployment {
             ancestors.Push(directory.FullName);
         }
         while (ancestors.Count != 0) {
-            var value = ancestors.Pop();
-            var handle = OrphanOpen(value, 0x80, 3, IntPtr.Zero, 3,
+            var ancestor = ancestors.Pop();
+            var handle = OrphanOpen(ancestor, 0x80, 3, IntPtr.Zero, 3,
                 0x02200080, IntPtr.Zero);
             try {
-                AssertShellHandle(handle, value, true);
-                AssertShellAcl(value, true);
+                AssertShellHandle(handle, ancestor, true);
+                AssertShellAcl(ancestor, true);
                 pins.Add(handle);
             } catch {
                 handle.Dispose();
@@ -517,9 +517,9 @@ public static partial class ArkTunNativeDeployment {
             }
             var index = 0;
             while (ancestors.Count != 0) {
-                var value = ancestors.Pop();
-                AssertShellHandle(pins[index++], value, true);
-                AssertShellAcl(value, true);
+                var ancestor = ancestors.Pop();
+                AssertShellHandle(pins[index++], ancestor, true);
+                AssertShellAcl(ancestor, true);
             }
             AssertShellHandle(pins[index], image, false);
             AssertShellAcl(image, false);
@@ -585,10 +585,10 @@ public static partial class ArkTunNativeDeployment {
                     ancestors.Push(directory.FullName);
                 }
                 while (ancestors.Count != 0) {
-                    var value = ancestors.Pop();
-                    pins.Add(OrphanOpen(value, 0x80, 3, IntPtr.Zero, 3,
+                    var ancestor = ancestors.Pop();
+                    pins.Add(OrphanOpen(ancestor, 0x80, 3, IntPtr.Zero, 3,
                         0x02200000, IntPtr.Zero));
-                    AssertOrphanHandle(pins[pins.Count - 1], value, true);
+                    AssertOrphanHandle(pins[pins.Count - 1], ancestor, true);
                 }
                 var path = Path.Combine(workDir, "host.command");
                 var handle = OrphanOpen(path, 0x80010080, 0, IntPtr.Zero,
@@ -604,15 +604,15 @@ public static partial class ArkTunNativeDeployment {
                 if (!OrphanRead(leaf, bytes, (uint)bytes.Length, out actual, IntPtr.Zero) || actual > 64) {
                     throw new IOException("TUN_ORPHAN_COMMAND_UNREADABLE");
                 }
-                var value = new UTF8Encoding(false, true).GetString(bytes, 0, (int)actual).TrimStart('\uFEFF').Trim();
-                if (value.StartsWith("REQUEST|", StringComparison.Ordinal)) {
-                    var request = Regex.Match(value, @"^REQUEST\|[1-9][0-9]{0,9}-[0-9]{1,20}-[0-9]{1,10}\|(EXIT|STOP|PING|TRAFFIC)$");
+                var command = new UTF8Encoding(false, true).GetString(bytes, 0, (int)actual).TrimStart('\uFEFF').Trim();
+                if (command.StartsWith("REQUEST|", StringComparison.Ordinal)) {
+                    var request = Regex.Match(command, @"^REQUEST\|[1-9][0-9]{0,9}-[0-9]{1,20}-[0-9]{1,10}\|(EXIT|STOP|PING|TRAFFIC)$");
                     if (!request.Success) {
                         throw new IOException("TUN_ORPHAN_COMMAND_PENDING_INTENT");
                     }
-                    value = request.Groups[1].Value;
+                    command = request.Groups[1].Value;
                 }
-                if (value != "EXIT" && value != "STOP" && value != "PING" && value != "TRAFFIC") {
+                if (command != "EXIT" && command != "STOP" && command != "PING" && command != "TRAFFIC") {
                     throw new IOException("TUN_ORPHAN_COMMAND_PENDING_INTENT");
                 }
                 return 0;
