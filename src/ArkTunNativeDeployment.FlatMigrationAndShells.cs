@@ -17,7 +17,7 @@ using Microsoft.Win32.SafeHandles;
 using System.Web.Script.Serialization;
 public static partial class ArkTunNativeDeployment {
   static void AssertFlatMigrationStartup(uint observed,
-      FlatMigrationCheckpoint checkpoint) { if (observed != 4 &&
+      FlatMigrationCheckpoint checkpoint) { if (observed != SERVICE_DISABLED &&
       observed != checkpoint.StartType) throw new IOException(
       "TUN_FLAT_MIGRATION_RECOVERY_UNCONFIRMED"); }
   static bool FlatDeploymentEligible(Dictionary<string,object> result,
@@ -42,13 +42,13 @@ public static partial class ArkTunNativeDeployment {
     if (speed == SpeedRegistration.Nested) {
       if (!stopped && !mayStopNew) throw new IOException(
         "TUN_FLAT_MIGRATION_RECOVERY_UNCONFIRMED");
-      if (startup != 4) ConfigureService(ServiceName,4,null,codeDir,startup,
+      if (startup != SERVICE_DISABLED) ConfigureService(ServiceName,SERVICE_DISABLED,null,codeDir,startup,
         null);
       if (!stopped) StopService(ServiceName);
-      startup = 4;
+      startup = SERVICE_DISABLED;
     } else if (speed != SpeedRegistration.Flat) throw new IOException(
       "TUN_FLAT_MIGRATION_RECOVERY_UNCONFIRMED");
-    if (speed == SpeedRegistration.Nested || (stopped && startup == 4)) {
+    if (speed == SpeedRegistration.Nested || (stopped && startup == SERVICE_DISABLED)) {
       // Nested SC ownership is the first_writer_completed boundary; recovery
       // therefore waits for workers/subprocesses before restoring identity.
       AssertMigrationWorkspaceIdle(workDir,true);
@@ -56,8 +56,8 @@ public static partial class ArkTunNativeDeployment {
         ArkTunNativeSecurity.SetRuntimeAcl(workDir,
         checkpoint.OriginalUserSid);
       if (speed == SpeedRegistration.Nested)
-        ConfigureService(ServiceName,4,null,codeDir,startup,stagedFlat);
-      startup = 4;
+        ConfigureService(ServiceName,SERVICE_DISABLED,null,codeDir,startup,stagedFlat);
+      startup = SERVICE_DISABLED;
     }
     Dictionary<string,object> result = ArkTunNativeSecurity.Verify(stagedFlat,
       workDir,checkpoint.OriginalUserSid,checkpoint.TargetProtocol,
@@ -77,7 +77,7 @@ public static partial class ArkTunNativeDeployment {
     AssertFlatMigrationStartup(startup,checkpoint);
     if (startup != checkpoint.StartType) ConfigureService(ServiceName,
       checkpoint.StartType,null,codeDir,startup,null);
-    if (checkpoint.StartNew && checkpoint.StartType != 4) {
+    if (checkpoint.StartNew && checkpoint.StartType != SERVICE_DISABLED) {
       if (beforeStart != null) beforeStart();
       StartVerifiedService();
     }
