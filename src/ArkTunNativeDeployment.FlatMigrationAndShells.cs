@@ -101,10 +101,10 @@ public static partial class ArkTunNativeDeployment {
     uint startup;
     SpeedRegistration speed = ReadSpeedRegistration(out startup);
     AssertFlatMigrationStartup(startup,checkpoint);
-    bool nested = false;
+    bool nestedSealed = false;
     if (speed == SpeedRegistration.Nested) {
       Dictionary<string,string> receipt = new Dictionary<string,string>();
-      nested = VerifiedForReuse(
+      nestedSealed = VerifiedForReuse(
           ArkTunNativeSecurity.VerifyReadiness(codeDir,workDir,
           checkpoint.TargetUserSid,checkpoint.TargetProtocol,receipt,false),
           checkpoint.TargetProtocol) &&
@@ -115,7 +115,7 @@ public static partial class ArkTunNativeDeployment {
     bool stopped = ServiceIsStoppedOrAbsent(ServiceName);
     FlatMigrationRecovery action = ClassifyFlatMigration(
       speed == SpeedRegistration.Flat,speed == SpeedRegistration.Nested,
-      nested,stopped);
+      nestedSealed,stopped);
     if (action == FlatMigrationRecovery.Commit) {
       bool attemptedStart = false;
       try { CompleteFlatMigration(codeDir,checkpoint,delegate {
@@ -266,9 +266,9 @@ public static partial class ArkTunNativeDeployment {
         if (proof != null) proof.Dispose();
     }
     // The final proof is authoritative.
-    foreach (string safe in new string[] { "legacyHostCandidate",
+    foreach (string classification in new string[] { "legacyHostCandidate",
       "noLegacyEvidence","unreadableShell","exitedBeforeInspection",
-      "verifiedNonPrivilegedShell" }) counts[safe] = 0;
+      "verifiedNonPrivilegedShell" }) counts[classification] = 0;
     foreach (Dictionary<string,object> item in diagnostics) {
       string kind = (string)item["classification"];
       counts[kind]++;
