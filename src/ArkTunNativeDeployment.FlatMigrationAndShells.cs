@@ -416,42 +416,42 @@ public static partial class ArkTunNativeDeployment {
     return IsOwnedReadOnlyAuxiliary(id,"installationIdleCheck");
   }
   internal static bool IsOwnedReadOnlyAuxiliary(int id,string parentStage) {
-    AuxiliaryCandidateDiagnostic auxiliaryTimer = new AuxiliaryCandidateDiagnostic(parentStage);
+    AuxiliaryCandidateDiagnostic diagnostic = new AuxiliaryCandidateDiagnostic(parentStage);
     bool alive = false;
     IntPtr process = IntPtr.Zero;
     try {
     // Counted registrations may contain terminated identities. Only the exact
     // recorded identity and its unique unexpired role entry may be trusted.
-    auxiliaryTimer.Step("registration");
+    diagnostic.Step("registration");
     OwnedReadOnlyAuxiliary candidate = null;
     foreach (OwnedReadOnlyAuxiliary item in ownedReadOnlyAuxiliaries)
       if (item != null && item.pid == id) {
-        if (candidate != null) { auxiliaryTimer.Reason = "registrationInvalid"; return false; }
+        if (candidate != null) { diagnostic.Reason = "registrationInvalid"; return false; }
         candidate = item;
       }
     if (candidate == null || !ReadOnlyAuxiliaryRole(candidate.role)) {
-      auxiliaryTimer.Reason = "unregisteredCandidate"; return false; }
-    auxiliaryTimer.Role = candidate.role;
-    auxiliaryTimer.Step("processOpen");
+      diagnostic.Reason = "unregisteredCandidate"; return false; }
+    diagnostic.Role = candidate.role;
+    diagnostic.Step("processOpen");
     process = OpenProcess(0x1000 | 0x100000,false,id);
     if (process == IntPtr.Zero) return false;
-    auxiliaryTimer.Step("creationIdentity");
+    diagnostic.Step("creationIdentity");
     long expectedCreated;
     long created,exited,kernel,user;
     if (!long.TryParse(candidate.created,NumberStyles.None,
         CultureInfo.InvariantCulture,out expectedCreated) ||
         !GetProcessTimes(process,out created,out exited,out kernel,out user) ||
         created != expectedCreated || WaitForSingleObject(process,0) != 258) {
-      auxiliaryTimer.Reason = "creationMismatch"; return false; }
-    auxiliaryTimer.Step("imagePath");
+      diagnostic.Reason = "creationMismatch"; return false; }
+    diagnostic.Step("imagePath");
     StringBuilder image = new StringBuilder(32768);
     uint size = (uint)image.Capacity;
     if (!QueryFullProcessImageName(process,0,image,ref size)) return false;
     string actual = image.ToString(), full = Full(actual);
     if (!string.Equals(full,Full(candidate.image),
         StringComparison.OrdinalIgnoreCase)) {
-      auxiliaryTimer.Reason = "imageMismatch"; return false; }
-    auxiliaryTimer.Step("parentIdentity");
+      diagnostic.Reason = "imageMismatch"; return false; }
+    diagnostic.Step("parentIdentity");
     Process current = Process.GetCurrentProcess();
     try {
     ControlledProcessBasic actualBasic,ownBasic;
@@ -463,28 +463,28 @@ public static partial class ArkTunNativeDeployment {
         ((IntPtr)actualBasic.ProcessId).ToInt64() != id ||
         (IntPtr)actualBasic.ParentId != ownBasic.ParentId ||
         actualBasic.ParentId == IntPtr.Zero) {
-      auxiliaryTimer.Reason = "parentMismatch"; return false; }
+      diagnostic.Reason = "parentMismatch"; return false; }
     // Direct execution inherits the same verified copy; an extra ancestor may
     // not own the service-host side effect even when image+cmdline match.
-    auxiliaryTimer.Step("commandRole");
+    diagnostic.Step("commandRole");
     string[] arguments = AuxiliaryArguments(process);
     if (arguments.Length != 2 || arguments[1] != candidate.role ||
         !string.Equals(Full(arguments[0]),full,StringComparison.OrdinalIgnoreCase)) {
-      auxiliaryTimer.Reason = "roleMismatch"; return false; }
-    auxiliaryTimer.Step("binaryHash");
+      diagnostic.Reason = "roleMismatch"; return false; }
+    diagnostic.Step("binaryHash");
     if (auxiliarySelfHash == null) auxiliarySelfHash = AuxiliaryImageHash(
       current.MainModule.FileName);
     } finally { current.Dispose(); }
     if (!string.Equals(auxiliarySelfHash,AuxiliaryImageHash(full),
         StringComparison.Ordinal)) {
-      auxiliaryTimer.Reason = "imageMismatch"; return false; }
-    auxiliaryTimer.Step("liveness");
+      diagnostic.Reason = "imageMismatch"; return false; }
+    diagnostic.Step("liveness");
     alive = WaitForSingleObject(process,0) == 258;
     return alive;
     } catch (Exception) { return false; }
     finally {
       if (process != IntPtr.Zero) CloseHandle(process);
-      try { auxiliaryTimer.Finish(id,alive); }
+      try { diagnostic.Finish(id,alive); }
       catch (Exception) {}
     }
   }
