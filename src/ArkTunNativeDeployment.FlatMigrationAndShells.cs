@@ -433,7 +433,7 @@ public static partial class ArkTunNativeDeployment {
       diagnostic.Reason = "unregisteredCandidate"; return false; }
     diagnostic.Role = candidate.role;
     diagnostic.Step("processOpen");
-    process = OpenProcess(0x1000 | 0x100000,false,id);
+    process = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION | 0x100000,false,id);
     if (process == IntPtr.Zero) return false;
     diagnostic.Step("creationIdentity");
     long expectedCreated;
@@ -460,8 +460,8 @@ public static partial class ArkTunNativeDeployment {
           (uint)Marshal.SizeOf(typeof(ControlledProcessBasic)),out returned) != 0 ||
       NtQueryInformationProcess(current.Handle,0,out ownBasic,
           (uint)Marshal.SizeOf(typeof(ControlledProcessBasic)),out returned) != 0 ||
-        ((IntPtr)actualBasic.ProcessId).ToInt64() != id ||
-        (IntPtr)actualBasic.ParentId != ownBasic.ParentId ||
+        actualBasic.ProcessId.ToInt64() != id ||
+        actualBasic.ParentId != ownBasic.ParentId ||
         actualBasic.ParentId == IntPtr.Zero) {
       diagnostic.Reason = "parentMismatch"; return false; }
     // Direct execution inherits the same verified copy; an extra ancestor may
