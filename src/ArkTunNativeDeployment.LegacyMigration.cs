@@ -318,11 +318,11 @@ public static partial class ArkTunNativeDeployment
             if (handle == IntPtr.Zero) throw NativeError();
             try
             {
-                string ignored;
+                string displayName;
                 if (ReadTrustedServiceConfiguration(handle, codeDir,
-                    LegacySharedServiceExe, out ignored) != startType ||
+                    LegacySharedServiceExe, out displayName) != startType ||
                     startType < SERVICE_AUTO_START || startType > SERVICE_DISABLED ||
-                    !IsOwnedLegacyServiceDisplayName(ignored))
+                    !IsOwnedLegacyServiceDisplayName(displayName))
                 {
                     throw new ControlledUpgradeDeferredException("serviceChanged", null);
                 }
