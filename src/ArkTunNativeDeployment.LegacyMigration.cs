@@ -113,7 +113,7 @@ public static partial class ArkTunNativeDeployment
         if (manager == IntPtr.Zero) throw NativeError();
         try
         {
-            IntPtr handle = OpenService(manager, serviceName, (uint)(expectedCodeDir == null ? SERVICE_CHANGE_CONFIG : SERVICE_QUERY_CONFIG | SERVICE_CHANGE_CONFIG));
+            IntPtr handle = OpenService(manager, serviceName, expectedCodeDir == null ? SERVICE_CHANGE_CONFIG : SERVICE_QUERY_CONFIG | SERVICE_CHANGE_CONFIG);
             if (handle == IntPtr.Zero) throw NativeError();
             try
             {
