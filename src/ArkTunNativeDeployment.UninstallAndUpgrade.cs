@@ -94,23 +94,23 @@ public static partial class ArkTunNativeDeployment
         security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new SecurityIdentifier(userSid), System.Security.AccessControl.FileSystemRights.ReadAndExecute, System.Security.AccessControl.AccessControlType.Allow));
         ArkTunRuntimeIO.ApplyAcl(stateDir, path, security.GetSecurityDescriptorBinaryForm());
     }
-    private static bool VerifyServiceForUninstall(string serviceName, string executable, string codeDir, string oldWorkDir=null)
+    private static bool VerifyServiceForUninstall(string serviceName, string executable, string codeDir, string fallbackCodeDir=null)
     {
         if (!ServiceInstalled(serviceName)) return false;
         try { AssertServiceRegistration(codeDir, serviceName, executable); }
         catch (IOException error)
         {
-            if (oldWorkDir == null || error.Message != "TUN_UNTRUSTED_SERVICE_PATH") throw;
-            AssertServiceRegistration(oldWorkDir, serviceName, executable);
-            codeDir = oldWorkDir;
+            if (fallbackCodeDir == null || error.Message != "TUN_UNTRUSTED_SERVICE_PATH") throw;
+            AssertServiceRegistration(fallbackCodeDir, serviceName, executable);
+            codeDir = fallbackCodeDir;
         }
         ArkTunNativeSecurity.AssertNoReparse(Path.Combine(codeDir, executable));
         return true;
     }
     private static void StopUninstallServices(bool remove, out bool ownedLegacyShared, out bool ownedLegacy)
     {
-        var ownedLegacyServiceName = string.Equals(ServiceName, LegacySharedServiceName, StringComparison.OrdinalIgnoreCase);
-        bool current = VerifyServiceForUninstall(ServiceName, ServiceExe, ArkTunNativePaths.CodeDir, ownedLegacyServiceName ? ArkTunNativePaths.FlatCodeDir : null);
+        var sharesLegacyServiceName = string.Equals(ServiceName, LegacySharedServiceName, StringComparison.OrdinalIgnoreCase);
+        bool current = VerifyServiceForUninstall(ServiceName, ServiceExe, ArkTunNativePaths.CodeDir, sharesLegacyServiceName ? ArkTunNativePaths.FlatCodeDir : null);
         ownedLegacyShared = OwnedLegacyServiceInstalled(LegacySharedServiceName, ArkTunNativePaths.CodeDir, false) && ArkTunNativePaths.LegacySharedCodeDir != null && VerifyServiceForUninstall(LegacySharedServiceName, LegacySharedServiceExe, ArkTunNativePaths.LegacySharedCodeDir, ArkTunNativePaths.FlatCodeDir);
         ownedLegacy = OwnedLegacyServiceInstalled(LegacyServiceName, ArkTunNativePaths.CodeDir, false) && ArkTunNativePaths.LegacyCodeDir != null && VerifyServiceForUninstall(LegacyServiceName, LegacyServiceExe, ArkTunNativePaths.LegacyCodeDir, ArkTunNativePaths.LegacyWorkDir);
         if (current) StopService(ServiceName);
