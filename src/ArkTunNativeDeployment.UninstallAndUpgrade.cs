@@ -163,8 +163,8 @@ public static partial class ArkTunNativeDeployment
         {
             if (deploymentLock == null) throw new IOException("TUN_DEPLOYMENT_BUSY");
             FixedPaths(workDir, codeDir);
-            bool productData = updateCacheRoot != null;
-            if (!productData) ArkTunNativeSecurity.AssertNoReparse(workDir);
+            bool removeProductData = updateCacheRoot != null;
+            if (!removeProductData) ArkTunNativeSecurity.AssertNoReparse(workDir);
             bool ownedLegacyShared;
             bool ownedLegacy;
             StopUninstallServices(true, out ownedLegacyShared, out ownedLegacy);
@@ -176,7 +176,7 @@ public static partial class ArkTunNativeDeployment
                 if (ownedLegacyShared && ArkTunNativePaths.FlatCodeDir != null) ArkTunNativeSecurity.ClearLegacyMigration(ArkTunNativePaths.FlatCodeDir);
             }
             catch (Exception) { Console.Error.WriteLine("TUN_LEGACY_SERVICE_RETIREMENT_DEFERRED"); }
-            var uninstallProductData = productData ? new ArkUninstallProductData.Removal(15000, 60000) : null;
+            var uninstallProductData = removeProductData ? new ArkUninstallProductData.Removal(15000, 60000) : null;
             RemoveUninstallCode(codeDir, ServiceExe, uninstallProductData);
             if (ownedLegacyShared)
             {
@@ -184,7 +184,7 @@ public static partial class ArkTunNativeDeployment
                 if (ArkTunNativePaths.FlatCodeDir != null) RemoveUninstallCode(ArkTunNativePaths.FlatCodeDir, LegacySharedServiceExe, uninstallProductData);
             }
             if (ownedLegacy && ArkTunNativePaths.LegacyCodeDir != null) RemoveUninstallCode(ArkTunNativePaths.LegacyCodeDir, LegacyServiceExe, uninstallProductData);
-            if (productData)
+            if (removeProductData)
             {
                 if (ownedLegacyShared)
                 {
@@ -318,8 +318,8 @@ public static partial class ArkTunNativeDeployment
     {
         if (string.IsNullOrWhiteSpace(displayName)) return false;
         string value = displayName.Trim();
-        foreach (string model in OwnedServiceDisplayNames)
-            if (string.Equals(value, model, StringComparison.OrdinalIgnoreCase)) return true;
+        foreach (string ownedName in OwnedServiceDisplayNames)
+            if (string.Equals(value, ownedName, StringComparison.OrdinalIgnoreCase)) return true;
         return false;
     }
     private static bool TryReadServiceDisplayName(string serviceName, out string displayName)
