@@ -248,7 +248,7 @@ public static partial class ArkTunNativeDeployment
     }
     private static int ControlledServicePid(string serviceName)
     {
-        IntPtr manager=OpenSCManager(null,null,0x0001);if(manager==IntPtr.Zero)throw NativeError();
+        IntPtr manager=OpenSCManager(null,null,SC_MANAGER_CONNECT);if(manager==IntPtr.Zero)throw NativeError();
         try
         {
             IntPtr service=OpenService(manager,serviceName,0x0004);if(service==IntPtr.Zero)throw NativeError();
@@ -326,11 +326,11 @@ public static partial class ArkTunNativeDeployment
     {
         displayName = null;
         if (string.IsNullOrEmpty(serviceName)) return false;
-        IntPtr manager = OpenSCManager(null, null, 0x0001);
+        IntPtr manager = OpenSCManager(null, null, SC_MANAGER_CONNECT);
         if (manager == IntPtr.Zero) throw NativeError();
         try
         {
-            IntPtr handle = OpenService(manager, serviceName, 0x0001);
+            IntPtr handle = OpenService(manager, serviceName, SERVICE_QUERY_CONFIG);
             if (handle == IntPtr.Zero)
             {
                 int error = Marshal.GetLastWin32Error();
