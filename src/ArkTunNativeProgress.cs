@@ -48,8 +48,8 @@ public sealed class ArkTunNativeProgress {
             return;
         }
         try {
-            int value = Interlocked.Increment(ref sequence);
-            if (value > 32) {
+            int number = Interlocked.Increment(ref sequence);
+            if (number > 32) {
                 return;
             }
             if (durationMs < 0) {
@@ -60,7 +60,7 @@ public sealed class ArkTunNativeProgress {
             }
             Console.Error.WriteLine(
                 "ARK_TUN_NATIVE_PROGRESS|1|" +
-                value.ToString(CultureInfo.InvariantCulture) + "|" +
+                number.ToString(CultureInfo.InvariantCulture) + "|" +
                 stage + "|" + status + "|" +
                 durationMs.ToString(CultureInfo.InvariantCulture));
         } catch {

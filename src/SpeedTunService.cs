@@ -262,16 +262,16 @@ internal sealed class ArkTunDeploymentDetails
         try
         {
             if (current == null) return null;
-            string value = null;
+            string target = null;
             switch (basename)
             {
-                case "tun_elevated_host.ps1": case "DortaVia.exe": case "SpeedTunService.exe": case "RalnebexTunService.exe": case "libspeed.dll": case "libarknet.dll": case "wintun.dll": value = basename; break;
-                case "trusted-files.json": value = "codeManifest"; break;
+                case "tun_elevated_host.ps1": case "DortaVia.exe": case "SpeedTunService.exe": case "RalnebexTunService.exe": case "libspeed.dll": case "libarknet.dll": case "wintun.dll": target = basename; break;
+                case "trusted-files.json": target = "codeManifest"; break;
             }
             Context replacement = new Context();
             replacement.Owner = current.Owner;
             replacement.Parent = current.Parent;
-            replacement.Target = value;
+            replacement.Target = target;
             replacement.Active = current.Active;
             return new Scope(replacement);
         }
