@@ -423,8 +423,8 @@ public static class ArkUninstallMaintenance {
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT ProcessId,ParentProcessId,SessionId,Name,ExecutablePath,CommandLine,CreationDate FROM Win32_Process WHERE SessionId=" + session.ToString(CultureInfo.InvariantCulture))) {
                 searcher.Options.Timeout = TimeSpan.FromSeconds(5);
                 using (ManagementObjectCollection collection = searcher.Get()) foreach (ManagementObject item in collection) using (item) {
-                    long created = 0; string text = item["CreationDate"] as string;
-                    if (!string.IsNullOrEmpty(text)) { try { DateTime value = ManagementDateTimeConverter.ToDateTime(text); created = value.ToUniversalTime().ToFileTimeUtc(); } catch (ArgumentException) { } }
+                    long created = 0; string creationDate = item["CreationDate"] as string;
+                    if (!string.IsNullOrEmpty(creationDate)) { try { created = ManagementDateTimeConverter.ToDateTime(creationDate).ToUniversalTime().ToFileTimeUtc(); } catch (ArgumentException) { } }
                     records.Add(new ProcessRecord { Id = Convert.ToInt32(item["ProcessId"]), ParentId = Convert.ToInt32(item["ParentProcessId"]), Session = Convert.ToInt32(item["SessionId"]), Name = item["Name"] as string, Image = item["ExecutablePath"] as string, CommandLine = item["CommandLine"] as string, Created = created });
                 }
             }
