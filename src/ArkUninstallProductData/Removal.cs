@@ -190,7 +190,7 @@ namespace ArkUninstallProductData {
             try {
                 CheckBudget("open", current);
                 SafeFileHandle parent = CreateFile(current, AncestorAccess,
-                    ReadAndWriteShare, IntPtr.Zero, 3, 0x02000000 | 0x00200000, IntPtr.Zero);
+                    ReadAndWriteShare, IntPtr.Zero, 3, 0x02000000 | OpenReparsePoint, IntPtr.Zero);
                 int lastError = Marshal.GetLastWin32Error();
                 handles.Add(parent);
                 if (parent.IsInvalid) throw NativeError(lastError, "open", current);
