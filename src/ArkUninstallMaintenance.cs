@@ -39,7 +39,7 @@ public static class ArkUninstallMaintenance {
     [DllImport("shell32.dll", CharSet=CharSet.Unicode, SetLastError=true)] static extern IntPtr CommandLineToArgv(string commandLine, out int count);
     [DllImport("kernel32.dll")] static extern IntPtr LocalFree(IntPtr memory);
 
-    static void Administrator() {
+    static void RequireAdministrator() {
         using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) {
             if (!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
                 throw new Win32Exception(740);
@@ -183,7 +183,7 @@ public static class ArkUninstallMaintenance {
     }
 
     public static void Register(string appDir, string exeName, string userSid, string displayVersion, string installDate) {
-        Administrator();
+        RequireAdministrator();
         RegisterCore(appDir, exeName, userSid, displayVersion, installDate, new UserRegistry());
         try { RemoveLegacyBundledTunService(appDir, exeName); }
         catch (Exception) { Console.Error.WriteLine("UNINSTALL_LEGACY_TUN_BUNDLE_RETAINED"); }
@@ -217,15 +217,15 @@ public static class ArkUninstallMaintenance {
         foreach (string key in LegacyKeys) if (MatchesOwnedLegacyEntry(registry.Read(userSid, key), key, appDir)) registry.Delete(userSid, key);
     }
 
-    public static void Unregister(string appDir, string userSid) { Administrator(); UnregisterCore(appDir, userSid, new UserRegistry()); }
+    public static void Unregister(string appDir, string userSid) { RequireAdministrator(); UnregisterCore(appDir, userSid, new UserRegistry()); }
 
     public static void StopService() {
-        Administrator();
+        RequireAdministrator();
         ArkTunNativeDeployment.StopServiceForUninstall();
     }
 
     public static void RemoveService(string userSid) {
-        Administrator();
+        RequireAdministrator();
         string programData = KnownFolder("62AB5D82-FDC1-4DC3-A9DD-070D1D495D97");
         string elevatedWork = Path.Combine(programData, "AnXinJiaSuQiElevatedWork");
         string legacyElevatedWork = Path.Combine(programData, "SpeedElevatedWork_anxin");
@@ -319,7 +319,7 @@ public static class ArkUninstallMaintenance {
     }
 
     public static void StopProcesses(string appDir, string exeName, int selfPid, string[] webViewDirs) {
-        Administrator(); StopProcessesCore(appDir, exeName, selfPid, webViewDirs, new ProcessSystem(), null);
+        RequireAdministrator(); StopProcessesCore(appDir, exeName, selfPid, webViewDirs, new ProcessSystem(), null);
     }
 
     internal interface IRegistry {
